@@ -23,6 +23,35 @@ public enum DictationCadenceStep
     MoreAccurate,
 }
 
+/// <summary>
+/// One dictation cadence: the step it belongs to and the timings that step sets.
+/// </summary>
+public sealed class DictationCadence
+{
+    public DictationCadence(
+        DictationCadenceStep step,
+        double dispatchAfterSilenceSec,
+        double speechChunkSec,
+        int extendThresholdArmMinFrames)
+    {
+        Step = step;
+        DispatchAfterSilenceSec = dispatchAfterSilenceSec;
+        SpeechChunkSec = speechChunkSec;
+        ExtendThresholdArmMinFrames = extendThresholdArmMinFrames;
+    }
+
+    public DictationCadenceStep Step { get; }
+
+    /// <summary>The trailing silence, in seconds, after which a chunk is submitted.</summary>
+    public double DispatchAfterSilenceSec { get; }
+
+    /// <summary>The length of a chunk of speech, in seconds.</summary>
+    public double SpeechChunkSec { get; }
+
+    /// <summary>How many speech frames are needed before a chunk may be extended.</summary>
+    public int ExtendThresholdArmMinFrames { get; }
+}
+
 public static class DictationCadencePresets
 {
     /// <summary>The number of speech/silence frames per second of capture.</summary>
