@@ -27,6 +27,17 @@ public sealed class AudioOutputPathTests : IDisposable
     }
 
     [Fact]
+    public void DocumentInAHostCacheGetsTheFallbackFolderAndName()
+    {
+        var cache = Directory.CreateDirectory(Path.Combine(_root, "INetCache", "Content.Outlook")).FullName;
+        var document = Path.Combine(cache, "Invoice.pdf");
+        File.WriteAllText(document, "%PDF");
+        var fallback = Folder("Fallback");
+
+        Assert.Equal(Path.Combine(fallback, "reading.mp3"), AudioOutputPath.BesideDocument(document, fallback, "reading.mp3"));
+    }
+
+    [Fact]
     public void StepsPastATakenFallbackName()
     {
         var fallback = Folder("Fallback");

@@ -55,10 +55,10 @@ public static class AudioOutputPath
             {
                 folder   = docFolder;
                 mayReplace = true;
-            }
 
-            string docilename = CleanFileName(BaseNameOf(document) + Extension);
-            if (docilename.Length > Extension.Length) fileName = docilename;
+                string docilename = CleanFileName(BaseNameOf(document) + Extension);
+                if (docilename.Length > Extension.Length) fileName = docilename;
+            }
         }
 
         string target = folder.Length == 0 ? fileName : Path.Combine(folder, fileName);
