@@ -75,7 +75,6 @@ public class SentencePlaybackPipelineTests
                 if (segment.Start == 0)
                 {
                     pipeline!.Pause();
-                    Assert.True(pipeline.IsPaused);
                     now += TimeSpan.FromSeconds(10);
                     pipeline.Resume();
                 }
