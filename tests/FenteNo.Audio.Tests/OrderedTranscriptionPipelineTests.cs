@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -68,6 +69,30 @@ public class OrderedTranscriptionPipelineTests
 
         await pipeline.DrainAsync().WaitAsync(Patience);
         Assert.Equal(new[] { "clear" }, emitted);
+    }
+
+    [Fact]
+    public void ChunkSubmittedAsTheLastWorkerFindsTheQueueEmptyIsStillTranscribed()
+    {
+        int emitted = 0;
+        var pipeline = new OrderedTranscriptionPipeline(
+            1,
+            payload => Task.Run(() => "said"),
+            _ => Interlocked.Increment(ref emitted));
+
+        // Each chunk goes in just as the worker that emitted the one before it is finishing.
+        var random = new Random(7);
+        var clock = Stopwatch.StartNew();
+        for (int submitted = 1; clock.Elapsed < TimeSpan.FromSeconds(1); submitted++)
+        {
+            pipeline.Submit(new byte[] { 1 });
+            var waited = Stopwatch.StartNew();
+            while (Volatile.Read(ref emitted) < submitted)
+            {
+                Assert.True(waited.Elapsed < Patience, $"Chunk {submitted} was never transcribed.");
+            }
+            Thread.SpinWait(random.Next(3));
+        }
     }
 
     private static void Reply(ConcurrentDictionary<string, TaskCompletionSource<string>> replies, string said) =>

@@ -117,6 +117,9 @@ public sealed class OrderedTranscriptionPipeline
         finally
         {
             lock (_gate) _activeWorkers--;
+            // A chunk submitted after this worker found the queue empty, but before it gave up
+            // its slot, found no slot free: start a worker for it now.
+            StartWorkersIfNeeded();
             EmitReady();
         }
     }
