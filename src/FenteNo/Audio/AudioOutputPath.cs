@@ -56,8 +56,8 @@ public static class AudioOutputPath
                 folder   = docFolder;
                 mayReplace = true;
 
-                string docilename = CleanFileName(BaseNameOf(document) + Extension);
-                if (docilename.Length > Extension.Length) fileName = docilename;
+                string docFileName = CleanFileName(BaseNameOf(document) + Extension);
+                if (docFileName.Length > Extension.Length) fileName = docFileName;
             }
         }
 
