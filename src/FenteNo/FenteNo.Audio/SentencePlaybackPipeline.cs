@@ -171,7 +171,6 @@ namespace FenteNo.Audio
 
         public void Pause()
         {
-            bool transition;
             lock (_gate)
             {
                 if (_pauseGate != null || IsTerminalLocked())
@@ -181,7 +180,6 @@ namespace FenteNo.Audio
                 _pauseGate = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
                 _stateBeforePause = _state;
                 _clockRunningAtPause = _clock.IsRunning;
-                transition = true;
             }
 
             _clock.Pause();
@@ -194,10 +192,7 @@ namespace FenteNo.Audio
                 // Transport cleanup is best-effort.
             }
 
-            if (transition)
-            {
-                Report(Transition(ReadAloudState.Paused, _currentIndex));
-            }
+            Report(Transition(ReadAloudState.Paused, _currentIndex));
         }
 
         public void Resume()
